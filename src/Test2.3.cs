@@ -9,17 +9,18 @@ public partial class Test2 : Form
     public partial class EditorTab : TabPage
     {
         /// <summary>
-        /// Runs once per tab when the WebView2 control finishes creating its core; it must run
-        /// before any script is injected, because ExecuteScriptAsync has no page to run in until
-        /// then. The handler is async void, so an exception thrown by one of the awaited scripts is
-        /// not returned to the caller and goes to the UI thread's handler instead. The four
+        /// Runs after each completed navigation (the opened file, the welcome page, a reload, the
+        /// split view's NavigateToString), because every new document starts without the editor's
+        /// design mode, styles and scripts. The handler is async void, so an exception thrown by
+        /// one of the awaited scripts is not returned to the caller and goes to the UI thread's
+        /// handler instead. The four
         /// injections run in order, each one awaited: design mode first, then the styles, then the
         /// split-view hooks, then the editing scripts. Later scripts add listeners to a document
         /// that by then is already editable.
         /// </summary>
-        private async void Web_CoreWebView2InitializationCompleted(object sender, CoreWebView2InitializationCompletedEventArgs e)
+        private async void Web_CoreWebView2InitializationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)
         {
-            // When initialization fails the handler returns before any injection, so the tab is
+            // When the navigation fails the handler returns before any injection, so the page is
             // left with no design mode, no styles, no undo history and no message hooks. Every
             // later call that posts a message into the page then finds none of its listeners
             // present.
@@ -699,7 +700,7 @@ const applyClass = (className) => {
              parent.classList.toggle(className);
         } else {
              // Fallback: wrap selection in a new span/div with the class
-             document.execCommand(""insertHTML"", false, ""<span class=\"""" + className + ""\"""">"" + sel.toString() + ""</span>"");
+             document.execCommand(""insertHTML"", false, ""<span class=\"""" + className + ""\"">"" + sel.toString() + ""</span>"");
         }
     }
     addUndoStep();

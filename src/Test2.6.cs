@@ -11,7 +11,7 @@ public partial class Test2 : Form
     public partial class ImagePropertiesForm : Form
     {
         public delegate Task<Tuple<int, int>> DF(string u);
-        private async Task UpdatePreview()
+        private async Task UpdPrev()
         {
             // Encoded spaces are turned back into real spaces so that local file names containing
             // spaces can be found on disk.
@@ -79,7 +79,7 @@ public partial class Test2 : Form
             }
         }
 
-        private async Task UpdateAutoSize(bool @set)
+        private async Task CheckSize(bool @set)
         {
             bool b;
 

@@ -874,6 +874,8 @@ public partial class Test2 : Form
             // go in at environment creation, because it cannot be changed once the environment
             // exists.
             CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, null, envOptions);
+            // CoreWebView2 is null until this await completes, so all settings and handlers must
+            // follow it.
             await this.web.EnsureCoreWebView2Async(env);
 
             this.web.CoreWebView2.Settings.IsWebMessageEnabled = true;
@@ -881,6 +883,7 @@ public partial class Test2 : Form
             {
                 web.CoreWebView2.Settings.AreDefaultContextMenusEnabled = true;
                 web.CoreWebView2.Settings.IsStatusBarEnabled = false;
+                web.CoreWebView2.Settings.IsZoomControlEnabled = false;
                 this.web.DefaultBackgroundColor = this.isDark ? Color.FromArgb(30, 30, 30) : Color.FromArgb(245, 245, 245);
 
                 if (!this.isDark)
@@ -899,17 +902,35 @@ public partial class Test2 : Form
                 // This filter is what routes local file loads, including the page's own
                 // stylesheets and images, through the case check in the handler.
                 web.CoreWebView2.AddWebResourceRequestedFilter("file://*", CoreWebView2WebResourceContext.All);
+                web.CoreWebView2.AddWebResourceRequestedFilter("*assets-host.example/Graphics/Fonts/*", CoreWebView2WebResourceContext.All);
+                web.CoreWebView2.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.Image);
+                // Handlers are attached before any navigation so events from the first page are
+                // caught.
+                web.CoreWebView2.ContextMenuRequested += CoreWebView2_ContextMenuRequested;
+                web.NavigationCompleted += Web_NavigationCompleted;
+                web.NavigationCompleted += Web_CoreWebView2InitializationCompleted;
+                web.WebMessageReceived += Web_WebMessageReceived;
+                web.CoreWebView2.DocumentTitleChanged += (s, e) => OnTitleChanged();
             }
 
             if (parentForm != null) parentForm.UpdateWindowTitle();
             // A navigation requested before CoreWebView2 was ready is stored in _pendingUrl by
-            // NavigateTo. It is replayed here once the control is ready and then cleared so it
-            // runs only once.
-            if (!string.IsNullOrEmpty(_pendingUrl))
+            // NavigateTo. An open file takes precedence over it; without either, the welcome page
+            // is shown. The pending address is cleared so it runs only once.
+            if (!string.IsNullOrEmpty(CurrentFilePath))
+            {
+                // Navigate needs an absolute URI, so the local path becomes a file address.
+                web.CoreWebView2.Navigate(new Uri(CurrentFilePath).AbsoluteUri);
+            }
+            else if (!string.IsNullOrEmpty(_pendingUrl))
             {
                 web.CoreWebView2.Navigate(_pendingUrl);
-                _pendingUrl = null;
             }
+            else
+            {
+                LoadDefaultHtml();
+            }
+            _pendingUrl = null;
         }
 
         public void NavigateTo(string pathOrUrl)

@@ -1,0 +1,156 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+using Xunit.Sdk;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Runs the real Test2 window on one UI thread with a message loop, the way Main does. Work that
+/// can open a modal dialog is started with Later, so the test thread stays free to answer it.
+/// </summary>
+public sealed class App : IDisposable
+{
+    private static Control host;
+    public readonly Test2 Form;
+    public readonly string Folder = Path.Combine(Path.GetTempPath(), "test2-" + Guid.NewGuid().ToString("N"));
+
+    static App()
+    {
+        // The program loads its icon from the working folder.
+        Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+        var ready = new ManualResetEventSlim();
+        Control ui = null;
+        var thread = new Thread(() =>
+        {
+            ui = new Control();
+            IntPtr handle = ui.Handle;
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        host = ui;
+    }
+
+    public App()
+    {
+        Directory.CreateDirectory(Folder);
+        Form = Ui(() =>
+        {
+            var form = new Test2();
+            form.Show();
+            form.Activate();
+            return form;
+        });
+        try { WaitForEditor(Tab); }
+        catch { Dispose(); throw; }
+    }
+
+    public static T Ui<T>(Func<T> f) => (T)host.Invoke(f);
+    public static void Ui(Action a) => host.Invoke(a);
+    public static void Later(Action a) => host.BeginInvoke(a);
+
+    public Test2.EditorTab Tab => Ui(() => Form.GetCurrentTab());
+    public int TabCount => Ui(() => Form.tabControl.TabCount);
+
+    public static T WaitFor<T>(Func<T> value, string what, int seconds = 20)
+    {
+        DateTime end = DateTime.Now.AddSeconds(seconds);
+        while (true)
+        {
+            T v = value();
+            if (v != null && !v.Equals(false)) return v;
+            if (DateTime.Now > end) throw new XunitException("Timed out waiting for " + what);
+            Thread.Sleep(50);
+        }
+    }
+
+    /// <summary>Runs a script in the tab's page and gives its result as JSON text.</summary>
+    public string Eval(string script, Test2.EditorTab tab = null)
+    {
+        tab = tab ?? Tab;
+        return Ui(() => tab.web.CoreWebView2 == null ? null : tab.web.ExecuteScriptAsync(script))?.Result;
+    }
+
+    public void WaitForEval(string script, string expected, Test2.EditorTab tab = null)
+    {
+        WaitFor(() => Eval(script, tab) == expected, script + " to give " + expected);
+    }
+
+    /// <summary>Waits until the page is in design mode with the editing scripts in place.</summary>
+    public void WaitForEditor(Test2.EditorTab tab)
+    {
+        WaitForEval("document.designMode + typeof addUndoStep", "\"onfunction\"", tab);
+    }
+
+    public void Menu(string text)
+    {
+        Later(() => Find<ToolStripMenuItem>(Form.MainMenuStrip.Items, text).PerformClick());
+    }
+
+    public static T Find<T>(ToolStripItemCollection items, string text) where T : ToolStripItem
+    {
+        foreach (ToolStripItem item in items)
+        {
+            if (item is T found && item.Text == text) return found;
+            if (item is ToolStripDropDownItem parent && Find<T>(parent.DropDownItems, text) is T inner) return inner;
+        }
+        return null;
+    }
+
+    public static T Find<T>(Control root, Func<T, bool> match) where T : Control
+    {
+        foreach (Control c in root.Controls)
+        {
+            if (c is T found && match(found)) return found;
+            if (Find(c, match) is T inner) return inner;
+        }
+        return null;
+    }
+
+    /// <summary>Waits for an open window that matches, such as a dialog or a message box.</summary>
+    public static Form WaitForWindow(Func<Form, bool> match, string what)
+    {
+        return WaitFor(() => Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && match(f))), what);
+    }
+
+    public static T WaitForDialog<T>() where T : Form => (T)WaitForWindow(f => f is T, typeof(T).Name);
+
+    /// <summary>Waits for a message box with this caption and presses one of its buttons.</summary>
+    public static void Answer(string caption, string button)
+    {
+        Form box = WaitForWindow(f => f.GetType().Name == "MessageBoxForm" && f.Text == caption, "message box " + caption);
+        Press(box, button);
+    }
+
+    public static void Press(Form form, string button)
+    {
+        Ui(() => Find<Button>(form, b => b.Text.Replace("&", "") == button).PerformClick());
+    }
+
+    public static bool MessageBoxOpen => Ui(() => Application.OpenForms.Cast<Form>().Any(f => f.GetType().Name == "MessageBoxForm"));
+
+    public string WriteFile(string name, string content)
+    {
+        string path = Path.Combine(Folder, name);
+        File.WriteAllText(path, content);
+        return path;
+    }
+
+    public void Dispose()
+    {
+        Later(() => Form.Close());
+        WaitFor(() => Ui(() =>
+        {
+            Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
+            if (box != null) Find<Button>(box, b => b.Text.Replace("&", "") == "Yes")?.PerformClick();
+            return Form.IsDisposed;
+        }), "the window to close");
+        try { Directory.Delete(Folder, true); } catch { }
+    }
+}
