@@ -149,6 +149,13 @@ public partial class Test2 : Form {
                         // Restart file watcher after successful save
                         if (watcher != null)
                             watcher.EnableRaisingEvents = true;
+
+                        // The tab is left clean on the UI thread, as SaveHtmlToFile leaves it.
+                        this.Invoke((Action)(() => {
+                            IsDirty = false;
+                            parentForm.UpdateWindowTitle();
+                            web.CoreWebView2.PostWebMessageAsString("RESET_DIRTY");
+                        }));
                     }
                     catch {
                         isSaving = false;
@@ -375,16 +382,16 @@ public partial class Test2 : Form {
             Add(g1, "H-Align:", _cha, 50, out cha, 190);
             
             Button up = new Button() { Text = "▲", Left = 160, Top = 90, Width = 40, Height = 25 };
-            up.Click += (s, e) => NavigateCell(0, -1);
+            up.Click += (s, e) => UpdateProps(0, -1);
     
             Button down = new Button() { Text = "▼", Left = 160, Top = 115, Width = 40, Height = 25 };
-            down.Click += (s, e) => NavigateCell(0, 1);
+            down.Click += (s, e) => UpdateProps(0, 1);
 
             Button left = new Button() { Text = "◄", Left = 120, Top = 115, Width = 40, Height = 25 };
-            left.Click += (s, e) => NavigateCell(-1, 0);
+            left.Click += (s, e) => UpdateProps(-1, 0);
 
             Button right = new Button() { Text = "►", Left = 200, Top = 115, Width = 40, Height = 25 };
-            right.Click += (s, e) => NavigateCell(1, 0);
+            right.Click += (s, e) => UpdateProps(1, 0);
 
             g1.Controls.AddRange(new Control[] { up, down, left, right });
 

@@ -144,7 +144,7 @@ else if (msg.StartsWith("EDIT_IMG|"))
                 string baseDir = !string.IsNullOrEmpty(CurrentFilePath) ? Path.GetDirectoryName(CurrentFilePath) : "";
                 // The base folder is empty for an unsaved document. The dialog receives the
                 // dimension probe below so it can read an image's natural size.
-                using (var d = new ImagePropertiesForm(p[1], p[2], p[3], p[4], p[5], baseDir, GetImageDimensionsAsync, isDark))
+                using (var d = new ImagePropertiesForm(p[1], p[2], p[3], p[4], p[5], baseDir, GetImageDimensions, isDark))
                 {
                     if (d.ShowDialog() == DialogResult.OK)
                         web.CoreWebView2.PostWebMessageAsString("UPDATE_IMG|" + d.ImgSrc + "|" + d.ImgWidth + "|" + d.ImgHeight + "|" + d.ImgHref + "|" + d.ImgTarget);
@@ -322,7 +322,7 @@ else if (msg.StartsWith("EDIT_IMG|"))
             {
                 var p = msg.Split('|');
                 string baseDir = !string.IsNullOrEmpty(CurrentFilePath) ? Path.GetDirectoryName(CurrentFilePath) : "";
-                using (var d = new ImagePropertiesForm(p[1], p[2], p[3], p[4], p[5], baseDir, GetImageDimensionsAsync, isDark))
+                using (var d = new ImagePropertiesForm(p[1], p[2], p[3], p[4], p[5], baseDir, GetImageDimensions, isDark))
                 {
                     if (d.ShowDialog() == DialogResult.OK)
                         web.CoreWebView2.PostWebMessageAsString("UPDATE_IMG|" + d.ImgSrc + "|" + d.ImgWidth + "|" + d.ImgHeight + "|" + d.ImgHref + "|" + d.ImgTarget);
@@ -359,14 +359,14 @@ else if (msg.StartsWith("EDIT_IMG|"))
         public void ExecuteClass(string className)
         {
             // The class name is placed inside single quotes with no escaping, and the whole
-            // command is posted to the page as a string message.
+            // command is run in the page as a script.
             string safeCmd = string.Format("applyClass('{0}');", className);
-            web.CoreWebView2.PostWebMessageAsString(safeCmd);
+            web.ExecuteScriptAsync(safeCmd);
         }
 
         public async void RequestClassList()
         {
-            web.CoreWebView2.PostWebMessageAsString("GET_CLASSES");
+            ParseHtmlClasses();
         }
 
         public void SetPageTitleDirty()
@@ -376,14 +376,18 @@ else if (msg.StartsWith("EDIT_IMG|"))
         }
 
         /// <summary>
-        /// Does nothing for a tab with no file path. The script disconnects the page's observer,
+        /// A tab with no file path is handed to Save, which asks for one. The script disconnects the page's observer,
         /// reindexes the table, then serialises a copy with editor-only styles, buttons and
         /// selection classes removed.
         /// </summary>
         public async void SaveHtmlToFile()
         {
             string currentPath = CurrentFilePath;
-            if (string.IsNullOrEmpty(currentPath)) return;
+            if (string.IsNullOrEmpty(currentPath))
+            {
+                Save();
+                return;
+            }
 
             string script = @"(function() {
                 if(observer) observer.disconnect();
@@ -444,6 +448,9 @@ else if (msg.StartsWith("EDIT_IMG|"))
                     result = result.Replace("style=\"\"", "");
                     try
                     {
+                        // Dirty notices and file events stay off while the file is written.
+                        isSaving = true;
+                        if (watcher != null) watcher.EnableRaisingEvents = false;
                         File.WriteAllText(currentPath, result);
                         // Runs on the UI thread. Clearing the dirty state, telling the page to
                         // reset, and resuming the file watcher all happen only after the write

@@ -567,6 +567,7 @@ public partial class Test2 : Form
                 ForeColor = isDark ? Color.Gainsboro : Color.Black
             };
             htmlRichTextBox.TextChanged += new EventHandler(HtmlRichTextBox_TextChanged);
+            htmlRichTextBox.Leave += new EventHandler(HtmlRichTextBox_Leave);
 
             // 2. Initialize HTML Panel components
             htmlSplitter = new Splitter()
@@ -718,11 +719,13 @@ public partial class Test2 : Form
         /// <summary>
         /// NavigateToString replaces the whole page with the edited text, so any page state not
         /// present in the source is lost. The tab is marked dirty because the shown page now
-        /// differs from the file.
+        /// differs from the file. As in HtmlRichTextBox_Leave, this acts only when the split view
+        /// is open and the box holds typed changes, and the flag is cleared once they are pushed.
         /// </summary>
         private async void ApplySplitViewChanges()
         {
             if (this.web?.CoreWebView2 == null || htmlRichTextBox == null) return;
+            if (!isSplitViewOpen || !_splitViewPendingChanges) return;
 
             // 1. Lock the internal sync method from firing back
             ignoreRichTextBoxChange = true;
@@ -735,6 +738,7 @@ public partial class Test2 : Form
                 this.web.CoreWebView2.NavigateToString(newHtml);
                 this.IsDirty = true;
                 parentForm.UpdateWindowTitle();
+                _splitViewPendingChanges = false;
             }
             catch { }
 

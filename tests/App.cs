@@ -135,6 +135,26 @@ public sealed class App : IDisposable
 
     public static bool MessageBoxOpen => Ui(() => Application.OpenForms.Cast<Form>().Any(f => f.GetType().Name == "MessageBoxForm"));
 
+    /// <summary>Fills the program's open or save dialog (Mono's file dialog) with a path and confirms it.</summary>
+    public static void ChooseFile(string title, string path)
+    {
+        Form dialog = WaitForWindow(f => f.Text == title, title + " dialog");
+        Ui(() => Find<ComboBox>(dialog, c => c.DropDownStyle == ComboBoxStyle.DropDown && c.Visible).Text = path);
+        Press(dialog, title == "Open" ? "Open" : "Save");
+    }
+
+    /// <summary>Puts the caret at the end of the page's first paragraph and types text there.</summary>
+    public void Type(string text, Test2.EditorTab tab = null)
+    {
+        Eval("(() => { const t = document.querySelector('p').firstChild; getSelection().collapse(t, t.length); document.execCommand('insertText', false, '" + text + "'); })()", tab);
+    }
+
+    /// <summary>Raises a key press in the page, as the page's own key handlers see it.</summary>
+    public void Key(string key, bool ctrl = true, bool shift = false, Test2.EditorTab tab = null)
+    {
+        Eval($"document.dispatchEvent(new KeyboardEvent('keydown', {{ key: '{key}', ctrlKey: {ctrl.ToString().ToLower()}, shiftKey: {shift.ToString().ToLower()}, bubbles: true, cancelable: true }}))", tab);
+    }
+
     public string WriteFile(string name, string content)
     {
         string path = Path.Combine(Folder, name);

@@ -56,7 +56,8 @@ namespace Microsoft.Web.WebView2.Core
         {
             string folder = Path.Combine(Path.GetTempPath(), "webview2-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            var start = new ProcessStartInfo("chromium", $"{Flags} --user-data-dir=\"{folder}\" {options?.AdditionalBrowserArguments} about:blank")
+            // setpriv has Chromium killed if the program ends without closing it.
+            var start = new ProcessStartInfo("setpriv", $"--pdeathsig KILL chromium {Flags} --user-data-dir=\"{folder}\" {options?.AdditionalBrowserArguments} about:blank")
             {
                 UseShellExecute = false,
                 RedirectStandardError = true
