@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -22,6 +24,10 @@ public sealed class App : IDisposable
     {
         // The program loads its icon from the working folder.
         Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+        // Mono knows the active window only from a window manager, and the reload prompt waits
+        // for the window to be active. Where one already runs, this one quits at once.
+        try { Process.Start(new ProcessStartInfo("matchbox-window-manager", "-use_titlebar no") { UseShellExecute = false }); }
+        catch (Exception e) { throw new InvalidOperationException("The tests need matchbox-window-manager.", e); }
         var ready = new ManualResetEventSlim();
         Control ui = null;
         var thread = new Thread(() =>
@@ -155,6 +161,60 @@ public sealed class App : IDisposable
         Eval($"document.dispatchEvent(new KeyboardEvent('keydown', {{ key: '{key}', ctrlKey: {ctrl.ToString().ToLower()}, shiftKey: {shift.ToString().ToLower()}, bubbles: true, cancelable: true }}))", tab);
     }
 
+    /// <summary>Opens a file in a new tab, as Open File does once a file is chosen.</summary>
+    public Test2.EditorTab Open(string path)
+    {
+        var tab = Ui(() => Form.AddNewTab(Path.GetFileName(path), path));
+        WaitForEditor(tab);
+        return tab;
+    }
+
+    public bool Dirty(Test2.EditorTab tab = null)
+    {
+        tab = tab ?? Tab;
+        return Ui(() => tab.IsDirty);
+    }
+
+    /// <summary>Clicks the middle of an element of the page, through the tab's browser control.</summary>
+    public void Click(string selector, MouseButtons button, Test2.EditorTab tab = null)
+    {
+        tab = tab ?? Tab;
+        string[] at = Eval("(() => { const r = document.querySelector('" + selector + "').getBoundingClientRect(); " +
+            "return Math.round(r.x + r.width / 2) + ',' + Math.round(r.y + r.height / 2); })()", tab).Trim('"').Split(',');
+        var args = new MouseEventArgs(button, 1, int.Parse(at[0]), int.Parse(at[1]), 0);
+        Ui(() =>
+        {
+            typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tab.web, new object[] { args });
+            typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tab.web, new object[] { args });
+        });
+    }
+
+    /// <summary>Right-clicks an element and gives the labels of the context menu that opens.</summary>
+    public string[] ContextMenu(string selector, Test2.EditorTab tab = null)
+    {
+        tab = tab ?? Tab;
+        var menu = PageMenu(tab);
+        Ui(() => menu.Close());
+        Click(selector, MouseButtons.Right, tab);
+        WaitFor(() => Ui(() => menu.Visible), "the page's context menu");
+        return Ui(() => menu.Items.Cast<ToolStripItem>().Select(i => i.Text).ToArray());
+    }
+
+    public void RunContextMenuItem(string label, Test2.EditorTab tab = null)
+    {
+        var menu = PageMenu(tab ?? Tab);
+        Ui(() =>
+        {
+            menu.Items.Cast<ToolStripItem>().First(i => i.Text == label).PerformClick();
+            menu.Close();
+        });
+    }
+
+    private static ContextMenuStrip PageMenu(Test2.EditorTab tab)
+    {
+        return (ContextMenuStrip)tab.web.GetType().GetField("menu", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tab.web);
+    }
+
     public string WriteFile(string name, string content)
     {
         string path = Path.Combine(Folder, name);
@@ -162,13 +222,24 @@ public sealed class App : IDisposable
         return path;
     }
 
+    /// <summary>Closes any dialog left open, then the window, answering Yes to its prompts.</summary>
     public void Dispose()
     {
-        Later(() => Form.Close());
+        bool closing = false;
         WaitFor(() => Ui(() =>
         {
-            Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
-            if (box != null) Find<Button>(box, b => b.Text.Replace("&", "") == "Yes")?.PerformClick();
+            Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f != Form && f.Visible);
+            if (dialog != null)
+            {
+                var yes = Find<Button>(dialog, b => b.Text.Replace("&", "") == "Yes");
+                if (yes != null) yes.PerformClick();
+                else dialog.Close();
+            }
+            else if (!closing)
+            {
+                closing = true;
+                Later(() => Form.Close());
+            }
             return Form.IsDisposed;
         }), "the window to close");
         try { Directory.Delete(Folder, true); } catch { }
