@@ -176,17 +176,20 @@ public sealed class App : IDisposable
     }
 
     /// <summary>Clicks the middle of an element of the page, through the tab's browser control.</summary>
-    public void Click(string selector, MouseButtons button, Test2.EditorTab tab = null)
+    public void Click(string selector, MouseButtons button, Test2.EditorTab tab = null, int clicks = 1)
     {
         tab = tab ?? Tab;
         string[] at = Eval("(() => { const r = document.querySelector('" + selector + "').getBoundingClientRect(); " +
             "return Math.round(r.x + r.width / 2) + ',' + Math.round(r.y + r.height / 2); })()", tab).Trim('"').Split(',');
-        var args = new MouseEventArgs(button, 1, int.Parse(at[0]), int.Parse(at[1]), 0);
-        Ui(() =>
+        for (int i = 1; i <= clicks; i++)
         {
-            typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tab.web, new object[] { args });
-            typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tab.web, new object[] { args });
-        });
+            var args = new MouseEventArgs(button, i, int.Parse(at[0]), int.Parse(at[1]), 0);
+            Ui(() =>
+            {
+                typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tab.web, new object[] { args });
+                typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tab.web, new object[] { args });
+            });
+        }
     }
 
     /// <summary>Right-clicks an element and gives the labels of the context menu that opens.</summary>
@@ -225,7 +228,7 @@ public sealed class App : IDisposable
     /// <summary>Closes any dialog left open, then the window, answering Yes to its prompts.</summary>
     public void Dispose()
     {
-        bool closing = false;
+        int tries = 0;
         WaitFor(() => Ui(() =>
         {
             Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f != Form && f.Visible);
@@ -235,9 +238,9 @@ public sealed class App : IDisposable
                 if (yes != null) yes.PerformClick();
                 else dialog.Close();
             }
-            else if (!closing)
+            else if (tries++ % 20 == 0)
             {
-                closing = true;
+                // Asked again now and then: Mono ignores a close while a dialog is still unwinding.
                 Later(() => Form.Close());
             }
             return Form.IsDisposed;
