@@ -18,6 +18,37 @@ public class EditingTests
     }
 
     [Fact]
+    public void CtrlZUndoesAnEditAndCtrlYRedoesIt()
+    {
+        using (var app = new App())
+        {
+            app.Type("x");
+            app.WaitForEval("undoHistory.length", "2");
+            app.Key("z");
+            app.WaitForEval("document.querySelector('p').innerText", "\":D\"");
+            app.Key("y");
+            app.WaitForEval("document.querySelector('p').innerText", "\":Dx\"");
+        }
+    }
+
+    [Fact]
+    public void TableButtonsOfASelectedCellAddAndDeleteRowsAndColumns()
+    {
+        using (var app = new App())
+        {
+            var tab = app.Open(app.WriteFile("table.html", "<html><body><table border=\"1\"><tr><td>a</td><td>b</td></tr></table></body></html>"));
+            app.Eval("document.querySelector('td').dispatchEvent(new MouseEvent('click', { bubbles: true, ctrlKey: true }))", tab);
+            app.Eval("[...document.querySelectorAll('.table-control-btn')].find(b => b.innerText === '▼').click()", tab);
+            app.WaitForEval("document.querySelectorAll('tr').length + 'x' + document.querySelector('tr').cells.length", "\"2x2\"", tab);
+
+            app.Eval("document.querySelectorAll('tr')[1].cells[0].dispatchEvent(new MouseEvent('click', { bubbles: true, ctrlKey: true }))", tab);
+            app.Eval("document.querySelector('.btn-del').click()", tab);
+            app.WaitForEval("document.querySelectorAll('tr').length + 'x' + document.querySelector('tr').cells.length", "\"2x1\"", tab);
+            App.WaitFor(() => app.Dirty(tab), "the change to mark the tab dirty");
+        }
+    }
+
+    [Fact]
     public void SaveWritesThePageWithoutEditorMarksAndRaisesNoReloadPrompt()
     {
         using (var app = new App())

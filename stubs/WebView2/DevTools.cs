@@ -94,7 +94,9 @@ namespace Microsoft.Web.WebView2.Core
             }
             else
             {
-                EventReceived?.Invoke((string)message["sessionId"], (string)message["method"], (JObject)message["params"]);
+                // A bad event must not end the connection.
+                try { EventReceived?.Invoke((string)message["sessionId"], (string)message["method"], (JObject)message["params"]); }
+                catch { }
             }
         }
 
