@@ -13,10 +13,9 @@ public partial class Test2 : Form
         /// split view's NavigateToString), because every new document starts without the editor's
         /// design mode, styles and scripts. The handler is async void, so an exception thrown by
         /// one of the awaited scripts is not returned to the caller and goes to the UI thread's
-        /// handler instead. The four
-        /// injections run in order, each one awaited: design mode first, then the styles, then the
-        /// split-view hooks, then the editing scripts. Later scripts add listeners to a document
-        /// that by then is already editable.
+        /// handler instead. The four injections run in order, each one awaited: design mode first,
+        /// then the styles, then the split-view hooks, then the editing scripts. Later scripts add
+        /// listeners to a document that by then is already editable.
         /// </summary>
         private async void Web_CoreWebView2InitializationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)
         {

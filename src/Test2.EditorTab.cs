@@ -376,9 +376,9 @@ else if (msg.StartsWith("EDIT_IMG|"))
         }
 
         /// <summary>
-        /// A tab with no file path is handed to Save, which asks for one. The script disconnects the page's observer,
-        /// reindexes the table, then serialises a copy with editor-only styles, buttons and
-        /// selection classes removed.
+        /// A tab with no file path is handed to Save, which asks for one. The script disconnects
+        /// the page's observer, reindexes the table, then serialises a copy with editor-only
+        /// styles, buttons and selection classes removed.
         /// </summary>
         public async void SaveHtmlToFile()
         {

@@ -16,7 +16,7 @@ using Newtonsoft.Json.Linq;
 namespace Microsoft.Web.WebView2.Core
 {
     public enum CoreWebView2WebResourceContext { All, Image }
-    public enum CoreWebView2PreferredColorScheme { Auto, Light, Dark }
+    public enum CoreWebView2PreferredColorScheme { Auto, Light }
     public enum CoreWebView2ContextMenuItemKind { Command, Separator }
 
     public class CoreWebView2EnvironmentOptions
@@ -27,7 +27,7 @@ namespace Microsoft.Web.WebView2.Core
         }
 
         /// <summary>Put on Chromium's command line.</summary>
-        public string AdditionalBrowserArguments { get; set; }
+        internal string AdditionalBrowserArguments { get; }
     }
 
     /// <summary>One headless Chromium, with its own temporary profile folder.</summary>
@@ -345,7 +345,7 @@ namespace Microsoft.Web.WebView2.Core
             set
             {
                 scheme = value;
-                string media = value == CoreWebView2PreferredColorScheme.Auto ? "" : value.ToString().ToLowerInvariant();
+                string media = value == CoreWebView2PreferredColorScheme.Light ? "light" : "";
                 page.Call("Emulation.setEmulatedMedia", new JObject { ["features"] = new JArray(new JObject { ["name"] = "prefers-color-scheme", ["value"] = media }) });
             }
         }
