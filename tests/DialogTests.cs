@@ -78,6 +78,7 @@ public class DialogTests
             Assert.Equal(new[] { "pic.png", "", "10", "10" }, App.Ui(() => fields.Select(f => f.Text).ToArray()));
             // The real size differs from the fields, which the button marks.
             App.WaitFor(() => App.Ui(() => App.Find<Button>(dialog, b => b.Text == "Auto-Size*")), "the size check");
+            Assert.NotNull(App.Ui(() => App.Find<PictureBox>(dialog, p => true).Image));
             App.Press(dialog, "Auto-Size*");
             App.WaitFor(() => App.Ui(() => fields[2].Text == "40" && fields[3].Text == "30"), "the real size in the fields");
             App.Ui(() => fields[1].Text = "https://example.test/");
