@@ -186,10 +186,16 @@ public sealed class App : IDisposable
             var args = new MouseEventArgs(button, i, int.Parse(at[0]), int.Parse(at[1]), 0);
             Ui(() =>
             {
-                typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tab.web, new object[] { args });
-                typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tab.web, new object[] { args });
+                Mouse(tab.web, "OnMouseDown", args);
+                Mouse(tab.web, "OnMouseUp", args);
             });
         }
+    }
+
+    /// <summary>Hands a mouse event to a control's own handler, as a click on it would.</summary>
+    public static void Mouse(Control control, string handler, MouseEventArgs args)
+    {
+        typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { args });
     }
 
     /// <summary>Right-clicks an element and gives the labels of the context menu that opens.</summary>

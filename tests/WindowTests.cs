@@ -1,5 +1,4 @@
 using System.IO;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -63,8 +62,7 @@ public class WindowTests
         App.Ui(() =>
         {
             var r = app.Form.tabControl.GetTabRect(index);
-            var mouseUp = typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance);
-            mouseUp.Invoke(app.Form.tabControl, new object[] { new MouseEventArgs(MouseButtons.Right, 1, r.X + 5, r.Y + 5, 0) });
+            App.Mouse(app.Form.tabControl, "OnMouseUp", new MouseEventArgs(MouseButtons.Right, 1, r.X + 5, r.Y + 5, 0));
             App.Find<ToolStripMenuItem>(app.Form.tabContextMenu.Items, command).PerformClick();
         });
     }
