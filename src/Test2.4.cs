@@ -99,12 +99,12 @@ public partial class Test2 : Form {
                 if (watcher != null) watcher.EnableRaisingEvents = false;
 
                 // Works on a clone so the live page keeps its editing marks; only the saved copy
-                // loses the editor stylesheet, the table control buttons and the selection and
+                // loses the editor stylesheets, the table control buttons and the selection and
                 // broken-image classes. A class attribute left empty by this is dropped rather
                 // than saved as class="".
                 string js = @"(function() {
                     let c = document.documentElement.cloneNode(true);
-                    let s = c.querySelector('#editor-style'); if(s) s.remove();
+                    c.querySelectorAll('#editor-style, #editor-css').forEach(s=>s.remove());
                     c.querySelectorAll('.table-control-btn').forEach(b=>b.remove());
                     c.querySelectorAll('.cell-selected, .img-selected, .broken-img').forEach(el=>{
                         el.classList.remove('cell-selected','img-selected','broken-img');

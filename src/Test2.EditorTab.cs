@@ -408,7 +408,7 @@ else if (msg.StartsWith("EDIT_IMG|"))
                     }
                 } catch(e) {} 
                 var d = document.documentElement.cloneNode(true);
-                var s = d.querySelector('#editor-style'); if(s) s.remove();
+                d.querySelectorAll('#editor-style, #editor-css').forEach(s=>s.remove());
                 d.querySelectorAll('.table-control-btn').forEach(b=>b.remove());
                 d.querySelectorAll('.cell-selected').forEach(el=>{
                     el.classList.remove('cell-selected');

@@ -661,9 +661,10 @@ public partial class Test2 : Form
             htmlSource = htmlSource.Replace($"<style id=\"editor-css\" type=\"text/css\">{EditorCss}</style>", "");
             htmlSource = System.Text.RegularExpressions.Regex.Replace(htmlSource, @"<!--.*?-->", "", System.Text.RegularExpressions.RegexOptions.Singleline);
             htmlSource = System.Text.RegularExpressions.Regex.Replace(htmlSource, @"<style id=""editor-css"" type=""text/css"">.*?</style>", "", System.Text.RegularExpressions.RegexOptions.Singleline);
-            // Matches any style block that contains the broken-img rule, whatever attributes or
-            // whitespace it has. This covers copies the exact-text removals above miss.
-            htmlSource = System.Text.RegularExpressions.Regex.Replace(htmlSource, @"(?i)<style[^>]*>[\s\S]*?img\.broken-img[\s\S]*?</style>", "");
+            // Matches the one style block that contains the broken-img rule, whatever attributes or
+            // whitespace it has; the match never runs across a </style>, so the page's own styles
+            // and links stay. This covers copies the exact-text removals above miss.
+            htmlSource = System.Text.RegularExpressions.Regex.Replace(htmlSource, @"(?i)<style[^>]*>(?:(?!</style>)[\s\S])*?img\.broken-img[\s\S]*?</style>", "");
             htmlSource = System.Text.RegularExpressions.Regex.Replace(htmlSource, @"<img[^>]*class=""broken-img""[^>]*>", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             htmlSource = System.Text.RegularExpressions.Regex.Replace(htmlSource, @"[ ]+src=""data:[^""]+""", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
@@ -974,7 +975,12 @@ public partial class Test2 : Form
         /// </summary>
         public void Reload()
         {
-            web.Reload();
+            // A tab with a file reloads from that file, as InitializeAsync navigates to it; the
+            // control may hold a page made from a string (the welcome page, the split view).
+            if (!string.IsNullOrEmpty(CurrentFilePath))
+                web.CoreWebView2.Navigate(new Uri(CurrentFilePath).AbsoluteUri);
+            else
+                web.Reload();
             this.IsDirty = false;
             parentForm.UpdateWindowTitle();
         }

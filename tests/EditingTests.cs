@@ -56,6 +56,9 @@ public class EditingTests
             string path = app.WriteFile("page.html", "<!DOCTYPE html><html><head><title>T</title></head><body><p>One</p>" +
                 "<table><tr><td>a</td><td class=\"keep\">b</td></tr></table><a href=\"x.html\" target=\"_self\">link</a></body></html>");
             var tab = app.Open(path);
+            // The split view adds its own copy of the editor's style to the page.
+            app.Menu("Split View");
+            App.WaitFor(() => App.Ui(() => App.Find<RichTextBox>(tab, b => b.Text.Contains("One")) != null), "the page's source in the panel");
             app.Type("x", tab);
             // A Ctrl+click selects a cell and shows the table's control buttons.
             app.Eval("document.querySelector('td.keep').dispatchEvent(new MouseEvent('click', { bubbles: true, ctrlKey: true }))", tab);
@@ -67,6 +70,7 @@ public class EditingTests
             App.WaitFor(() => !app.Dirty(tab) && App.Ui(() => tab.Text) == "T", "the dirty mark to clear");
             string saved = File.ReadAllText(path);
             Assert.DoesNotContain("editor-style", saved);
+            Assert.DoesNotContain("editor-css", saved);
             Assert.DoesNotContain("table-control-btn", saved);
             Assert.DoesNotContain("cell-selected", saved);
             Assert.DoesNotContain("target=\"_self\"", saved);
@@ -79,7 +83,7 @@ public class EditingTests
     }
 
     [Fact]
-    public void SavingANewPageAsksForAFileName()
+    public void SavingANewPageAsksForAFileNameAndAChangeByAnotherProgramReloadsThatFile()
     {
         using (var app = new App())
         {
@@ -91,24 +95,14 @@ public class EditingTests
             App.WaitFor(() => File.Exists(path) && File.ReadAllText(path).Contains(":Dx"), "the new file");
             App.WaitFor(() => !app.Dirty(), "the dirty mark to clear");
             Assert.Equal(path, App.Ui(() => app.Tab.CurrentFilePath));
-        }
-    }
 
-    [Fact]
-    public void AChangeByAnotherProgramOffersAReloadAndYesReloads()
-    {
-        using (var app = new App())
-        {
-            string path = app.WriteFile("page.html", "<html><head><title>T</title></head><body><p>Old</p></body></html>");
-            var tab = app.Open(path);
-            app.Type("x", tab);
-            App.WaitFor(() => app.Dirty(tab), "the edit to mark the tab dirty");
-
+            app.Type("y");
+            App.WaitFor(() => app.Dirty(), "the edit to mark the tab dirty");
             File.WriteAllText(path, "<html><head><title>T</title></head><body><p>New</p></body></html>");
             App.Answer("File Changed", "Yes");
-            app.WaitForEval("document.querySelector('p').innerText", "\"New\"", tab);
-            app.WaitForEditor(tab);
-            Assert.False(app.Dirty(tab));
+            app.WaitForEval("document.querySelector('p').innerText", "\"New\"");
+            app.WaitForEditor(app.Tab);
+            Assert.False(app.Dirty());
         }
     }
 
@@ -117,29 +111,33 @@ public class EditingTests
     {
         using (var app = new App())
         {
+            var tab = app.Open(app.WriteFile("styled.html", "<html><head><title>T</title><style>p.note { color: red; }</style>" +
+                "<link rel=\"stylesheet\" href=\"page.css\"></head><body><p class=\"note\">Old</p></body></html>"));
             // With the panel closed, a press in the page leaves it as it is.
-            app.Type("x");
-            app.Eval("document.body.dispatchEvent(new MouseEvent('mousedown', { bubbles: true }))");
+            app.Type("x", tab);
+            app.Eval("document.body.dispatchEvent(new MouseEvent('mousedown', { bubbles: true }))", tab);
             Thread.Sleep(500);
-            Assert.Equal("\":Dx\"", app.Eval("document.querySelector('p').innerText"));
+            Assert.Equal("\"Oldx\"", app.Eval("document.querySelector('p').innerText", tab));
 
             app.Menu("Split View");
-            var tab = app.Tab;
             var box = App.Ui(() => App.Find<RichTextBox>(tab, b => true));
-            App.WaitFor(() => App.Ui(() => box.Visible && box.Text.Contains(":Dx")), "the page's source in the panel");
+            App.WaitFor(() => App.Ui(() => box.Visible && box.Text.Contains("Oldx")), "the page's source in the panel");
             string source = App.Ui(() => box.Text);
             Assert.DoesNotContain("editor-style", source);
             Assert.DoesNotContain("table-control-btn", source);
+            Assert.Contains("<style>p.note { color: red; }</style>", source);
+            Assert.Contains("<link rel=\"stylesheet\" href=\"page.css\">", source);
 
             App.Ui(() =>
             {
                 box.Focus();
-                box.Text = box.Text.Replace(":Dx", "Typed here");
+                box.Text = box.Text.Replace("Oldx", "Typed here");
                 tab.web.Focus();
             });
-            app.WaitForEval("document.querySelector('p').innerText", "\"Typed here\"");
+            app.WaitForEval("document.querySelector('p').innerText", "\"Typed here\"", tab);
             app.WaitForEditor(tab);
-            Assert.True(app.Dirty());
+            app.WaitForEval("getComputedStyle(document.querySelector('p')).color", "\"rgb(255, 0, 0)\"", tab);
+            Assert.True(app.Dirty(tab));
         }
     }
 
