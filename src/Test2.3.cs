@@ -591,13 +591,13 @@ let anchor = e.target.closest('a');
                          }
 
                          e.clipboardData.setData('text/html', '<table' + attrs + ' class=""rect-clipboard"">' + rowsHtml + '</table>');
-                         e.clipboardData.setData('text/plain', cells.map(c => c.innerText).join('\t'));
+                         e.clipboardData.setData('text/plain', Array.from(rowsMap.values()).map(r => r.map(c => c.innerText).join('\t')).join('\n'));
                     }
                 });
 
-// Issue 7: Shift+Enter fix
+// Issue 7: Shift+Enter fix (the first keydown listener already handles it and prevents the default)
                 document.addEventListener('keydown', (e) => {
-                    if (e.key === 'Enter' && e.shiftKey) {
+                    if (e.key === 'Enter' && e.shiftKey && !e.defaultPrevented) {
                         e.preventDefault();
                         // Insert new line then div
                         let sel = window.getSelection();
@@ -756,7 +756,7 @@ function selectCell(tblIdx, rowIdx, cellIdx) {
                             }
                         }
                         else if (txt) { 
-                            target.outerHTML = txt; 
+                            target.replaceWith(txt); 
                             if (previousNode && previousNode.nodeType === 3) {
                                 previousNode.nodeValue = previousNode.nodeValue.replace(/\s+$/, '');
                             }
@@ -771,7 +771,7 @@ function selectCell(tblIdx, rowIdx, cellIdx) {
                     if (sel.rangeCount > 0 && document.querySelectorAll('.cell-selected').length === 0) {
                          let html = e.clipboardData.getData('text/html');
                          if(html) {
-                             if(html.includes('rect-clipboard') && !sel.anchorNode.closest('table')) {
+                             if(html.includes('rect-clipboard') && !(sel.anchorNode.nodeType===1 ? sel.anchorNode : sel.anchorNode.parentElement).closest('table')) {
                                   e.preventDefault();
                                   let div = document.createElement('div'); div.innerHTML = html;
                                   document.execCommand('insertHTML', false, div.innerText);
@@ -803,7 +803,7 @@ function selectCell(tblIdx, rowIdx, cellIdx) {
                             }
                             
                             let src = div.querySelector('table.rect-clipboard') ? div.querySelector('table.rect-clipboard').querySelectorAll('td,th') : div.querySelectorAll('td,th');
-                            if(src.length===0) return;
+                            if(src.length===0) { document.execCommand('insertHTML', false, html); return; }
                             selCells.forEach((t, i) => {
                                 let s = src[i % src.length];
                                 t.innerHTML = s.innerHTML;
@@ -933,7 +933,8 @@ removeTableControls();
                 }
 
                 function mergeCellRight() {
-                    let sel = document.querySelector('.cell-selected') || window.getSelection().anchorNode.closest('td,th');
+                    let n = window.getSelection().anchorNode;
+                    let sel = document.querySelector('.cell-selected') || (n.nodeType===1 ? n : n.parentElement).closest('td,th');
                     if(!sel) return;
                     let next = sel.nextElementSibling;
                     if(next) {
@@ -946,7 +947,8 @@ removeTableControls();
                 }
 
                 function splitCell() {
-                    let sel = document.querySelector('.cell-selected') || window.getSelection().anchorNode.closest('td,th');
+                    let n = window.getSelection().anchorNode;
+                    let sel = document.querySelector('.cell-selected') || (n.nodeType===1 ? n : n.parentElement).closest('td,th');
                     if(!sel) return;
                     let cs = parseInt(sel.getAttribute('colspan')) || 1;
                     if(cs > 1) {

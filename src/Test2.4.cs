@@ -119,9 +119,9 @@ public partial class Test2 : Form {
                     return dtString + '\n' + c.outerHTML;
                 })();";
 
-                // Errors from the script or the write are caught inside the continuation and never
-                // reach the outer catch, so they show no message. Awaiting ContinueWith waits for
-                // the continuation to finish.
+                // Errors from the script or the write restore the flag and the watcher inside the
+                // continuation, then go on to the outer catch, which shows them. Awaiting
+                // ContinueWith waits for the continuation to finish.
                 await web.ExecuteScriptAsync(js).ContinueWith(t => {
                     try {
                         string result = t.Result;
@@ -161,6 +161,7 @@ public partial class Test2 : Form {
                         isSaving = false;
                         if (watcher != null)
                             watcher.EnableRaisingEvents = true;
+                        throw;
                     }
                 });
 
@@ -462,8 +463,10 @@ public partial class Test2 : Form {
         /// </summary>
         async void NavigateCell(int colDelta, int rowDelta) {
             if (colDelta != 0) {
-                // Reports the widest row's cell count, or 1 when there is no table at that index.
-                string js = "(function() { let tbl = document.querySelectorAll('table')[" + currentTbl + "]; if (!tbl) return '0|0|0|1'; let totalCols = 0; for (let r = 0; r < tbl.rows.length; r++) totalCols = Math.max(totalCols, tbl.rows[r].cells.length); return '0|0|0|' + totalCols; })();";
+                // Reports the current table, row and cell with the widest row's cell count, or 1
+                // when there is no table at that index.
+                string at = currentTbl + "|" + currentR + "|" + currentC + "|";
+                string js = "(function() { let tbl = document.querySelectorAll('table')[" + currentTbl + "]; if (!tbl) return '" + at + "1'; let totalCols = 0; for (let r = 0; r < tbl.rows.length; r++) totalCols = Math.max(totalCols, tbl.rows[r].cells.length); return '" + at + "' + totalCols; })();";
                 try {
                     string res = await web.ExecuteScriptAsync(js);
                     if (res.StartsWith("\"") && res.EndsWith("\"")) res = res.Substring(1, res.Length - 2);

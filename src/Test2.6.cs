@@ -16,8 +16,9 @@ public partial class Test2 : Form
             // Encoded spaces are turned back into real spaces so that local file names containing
             // spaces can be found on disk.
             var src = txtSrc.Text.Replace("%20", " ");
-            // The old image is cleared first, so an empty source or any failure below leaves the
-            // preview blank rather than stale.
+            // The old image is released and cleared first, so an empty source or any failure below
+            // leaves the preview blank rather than stale.
+            pic.Image?.Dispose();
             pic.Image = null;
 
             if (string.IsNullOrWhiteSpace(src)) return;
@@ -33,6 +34,7 @@ public partial class Test2 : Form
                     {
                         var ms = new MemoryStream();
                         response.GetResponseStream().CopyTo(ms);
+                        ms.Position = 0;
                         // The MemoryStream is not disposed because GDI+ needs the stream to stay
                         // open for as long as the Image exists.
                         pic.Image = Image.FromStream(ms);

@@ -86,12 +86,12 @@ public partial class Test2 : Form
         }
 
         /// <summary>
-        /// WebMessageAsJson wraps a string message in quotes, which are trimmed before matching. An
-        /// escaped character inside the message stays in its JSON form.
+        /// The message is read as the plain string the page posted, so escaped characters such as
+        /// backslashes and quotes come through as they were sent.
         /// </summary>
         private void CoreWebView2_WebMessageReceived(object sender, CoreWebView2WebMessageReceivedEventArgs e)
         {
-            string msg = e.WebMessageAsJson.Trim('"');
+            string msg = e.TryGetWebMessageAsString();
             if (msg == "UNDOSTEP_ADDED")
             {
                 if (isSplitViewOpen) UpdateHtmlPanel(false);
@@ -502,11 +502,17 @@ else if (msg.StartsWith("EDIT_IMG|"))
                 // are not doubled. This keeps the input valid inside a single-quoted JavaScript
                 // string.
                 string jsInput = input == null ? "" : input.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\r", "\\r").Replace("\n", "\\n");
-                // A path starting with / is assigned to the page's first img and read at once,
-                // without waiting for it to load. Any other source loads in a new Image, and the
-                // promise resolves to width|height or to Error.
-                string scr = "if('" + jsInput + "'.startsWith('/')) { document.querySelector('img').src = '" + jsInput + "'.replace(/\\\\/g, '/'); document.querySelector('img').naturalWidth + '|' + document.querySelector('img').naturalHeight; } else { new Promise(resolve => { var img = new Image(); img.onload = () => resolve(img.naturalWidth + '|' + img.naturalHeight); img.onerror = () => resolve('Error'); img.src = '" + jsInput + "'; }); }";
+                // A path starting with / has its backslashes turned to slashes. Either source loads
+                // in a new Image, so the page's own images are left alone, and the promise
+                // resolves to width|height or to Error. ExecuteScriptAsync does not wait for a
+                // promise, so the answer is kept in window.imageSize and read until it is there.
+                string scr = "window.imageSize = null; if('" + jsInput + "'.startsWith('/')) { new Promise(resolve => { var img = new Image(); img.onload = () => resolve(img.naturalWidth + '|' + img.naturalHeight); img.onerror = () => resolve('Error'); img.src = '" + jsInput + "'.replace(/\\\\/g, '/'); }).then(r => window.imageSize = r); } else { new Promise(resolve => { var img = new Image(); img.onload = () => resolve(img.naturalWidth + '|' + img.naturalHeight); img.onerror = () => resolve('Error'); img.src = '" + jsInput + "'; }).then(r => window.imageSize = r); }";
                 string result = await web.CoreWebView2.ExecuteScriptAsync(scr);
+                for (int i = 0; i < 100 && result != null && !result.StartsWith("\""); i++)
+                {
+                    await Task.Delay(50);
+                    result = await web.CoreWebView2.ExecuteScriptAsync("window.imageSize");
+                }
                 if (result != null && result.Contains("|"))
                 {
                     // The JSON quotes are trimmed before splitting. For example, "640|480" yields

@@ -44,13 +44,13 @@ public partial class Test2 : Form
     public void UpdateWindowTitle()
     {
         var current = GetCurrentTab();
-        // A blank PageTitle falls back to the tab text. The title is rebuilt from scratch each
-        // time, so the dirty mark is never added twice.
+        // A blank PageTitle falls back to the tab text, less the dirty mark it may already hold,
+        // so the mark is never added twice.
         if (current != null)
         {
             // Use custom title (respects CustomTitleSet via PageTitle property)
             string t = current.PageTitle;
-            if (string.IsNullOrWhiteSpace(t)) t = current.Text;
+            if (string.IsNullOrWhiteSpace(t)) t = current.Text.StartsWith("● ") ? current.Text.Substring(2) : current.Text;
 
             // Set window title: "Rectify HTML Editor v1.0.1 - [t]", with "*" appended if dirty
             this.Text = $"Rectify HTML Editor v1.0.1 - {t}{(current.IsDirty ? "*" : "")}";
@@ -460,6 +460,7 @@ public partial class Test2 : Form
                 Rectangle textRect = new Rectangle(tabBackRect.X + 4, tabBackRect.Y, textWidth, tabBackRect.Height);
 
                 g.DrawString(tabText, this.Font, textBrush, textRect, format);
+                format.Dispose();
             }
 
             path.Dispose();

@@ -14,6 +14,18 @@ public class EditingTests
             App.WaitFor(() => App.Ui(() => app.Tab.Text) == "● New Page", "the dirty mark on the tab");
             Assert.EndsWith("New Page*", App.Ui(() => app.Form.Text));
             Assert.Equal("\":Dx\"", app.Eval("document.querySelector('p').innerText"));
+
+            // On a page with no title, Ctrl+Z hands back its empty title and the tab text stands
+            // in for it, with one mark however often the title is refreshed.
+            string path = app.WriteFile("untitled.html", "<html><body><p>Text</p></body></html>");
+            var tab = app.Open(path);
+            app.Type("x", tab);
+            app.WaitForEval("undoHistory.length", "2", tab);
+            app.Key("z", tab: tab);
+            App.WaitFor(() => App.Ui(() => tab.PageTitle) == "", "the empty title");
+            App.Ui(() => app.Form.UpdateWindowTitle());
+            Assert.Equal("● " + new System.Uri(path).AbsoluteUri, App.Ui(() => tab.Text));
+            Assert.Equal("Rectify HTML Editor v1.0.1 - " + new System.Uri(path).AbsoluteUri + "*", App.Ui(() => app.Form.Text));
         }
     }
 
@@ -28,6 +40,29 @@ public class EditingTests
             app.WaitForEval("document.querySelector('p').innerText", "\":D\"");
             app.Key("y");
             app.WaitForEval("document.querySelector('p').innerText", "\":Dx\"");
+
+            // Shift+Enter adds one block below and one undo step.
+            string blocks = app.Eval("document.querySelectorAll('div').length");
+            app.Key("Enter", ctrl: false, shift: true);
+            app.WaitForEval("undoHistory.length", "3");
+            Thread.Sleep(500);
+            Assert.Equal("3", app.Eval("undoHistory.length"));
+            Assert.Equal((int.Parse(blocks) + 1).ToString(), app.Eval("document.querySelectorAll('div').length"));
+        }
+    }
+
+    [Fact]
+    public void CopiedCellsPastedIntoTextGoInAsText()
+    {
+        using (var app = new App())
+        {
+            var tab = app.Open(app.WriteFile("paste.html", "<html><body><p>Text</p><table border=\"1\"><tr><td>a</td><td>b</td></tr></table></body></html>"));
+            app.Eval("window.copied = new DataTransfer(); document.querySelector('td').dispatchEvent(new MouseEvent('click', { bubbles: true, ctrlKey: true })); " +
+                "document.dispatchEvent(new ClipboardEvent('copy', { clipboardData: copied, bubbles: true, cancelable: true }))", tab);
+            app.Click("p", MouseButtons.Left, tab);
+            app.Eval("document.dispatchEvent(new ClipboardEvent('paste', { clipboardData: copied, bubbles: true, cancelable: true }))", tab);
+            app.WaitForEval("document.querySelector('p').innerText", "\"Texta\"", tab);
+            Assert.Equal("1", app.Eval("document.querySelectorAll('table').length", tab));
         }
     }
 
@@ -103,6 +138,21 @@ public class EditingTests
             app.WaitForEval("document.querySelector('p').innerText", "\"New\"");
             app.WaitForEditor(app.Tab);
             Assert.False(app.Dirty());
+        }
+    }
+
+    [Fact]
+    public void SavingANewPageToAFileThatCannotBeWrittenSaysSo()
+    {
+        using (var app = new App())
+        {
+            app.Type("x");
+            App.WaitFor(() => app.Dirty(), "the edit to mark the tab dirty");
+            app.Menu("Save HTML");
+            // A name longer than the file system takes.
+            App.ChooseFile("Save As", Path.Combine(app.Folder, new string('n', 300) + ".html"));
+            App.Answer("", "OK");
+            Assert.True(app.Dirty());
         }
     }
 
@@ -201,7 +251,8 @@ public class EditingTests
         using (var app = new App())
         {
             var tab = app.Open(app.WriteFile("menu.html", "<html><body><p id=\"plain\">Plain text</p><p><a href=\"a.html\">a link</a></p>" +
-                "<table border=\"1\"><tr><td>c1</td><td>c2</td></tr></table></body></html>"));
+                "<table border=\"1\"><tr><td>c1</td><td>c2</td></tr></table>" +
+                "<table id=\"gap\" border=\"1\" cellspacing=\"20\"><tr><td>1</td><td>2</td><td>3</td></tr><tr><td>4</td><td>5</td><td>6</td></tr></table></body></html>"));
 
             Assert.Equal(new[] { "", "Merge Cell Right", "Split Cell", "Table/Cell Properties...", "Select Table" }, app.ContextMenu("td", tab));
             app.RunContextMenuItem("Merge Cell Right", tab);
@@ -215,6 +266,12 @@ public class EditingTests
             app.Click("#plain", MouseButtons.Left, tab);
             app.Eval("getSelection().selectAllChildren(document.querySelector('#plain'))", tab);
             Assert.Equal(new[] { "", "Add/Edit Link" }, app.ContextMenu("#plain", tab));
+
+            // A right-click between the cells selects none; the caret in a cell's text is enough.
+            app.Click("#gap td", MouseButtons.Left, tab);
+            Assert.Contains("Merge Cell Right", app.ContextMenu("#gap", tab));
+            app.RunContextMenuItem("Merge Cell Right", tab);
+            app.WaitForEval("document.querySelectorAll('#gap td').length", "5", tab);
         }
     }
 }
