@@ -506,7 +506,7 @@ else if (msg.StartsWith("EDIT_IMG|"))
                 // in a new Image, so the page's own images are left alone, and the promise
                 // resolves to width|height or to Error. ExecuteScriptAsync does not wait for a
                 // promise, so the answer is kept in window.imageSize and read until it is there.
-                string scr = "window.imageSize = null; if('" + jsInput + "'.startsWith('/')) { new Promise(resolve => { var img = new Image(); img.onload = () => resolve(img.naturalWidth + '|' + img.naturalHeight); img.onerror = () => resolve('Error'); img.src = '" + jsInput + "'.replace(/\\\\/g, '/'); }).then(r => window.imageSize = r); } else { new Promise(resolve => { var img = new Image(); img.onload = () => resolve(img.naturalWidth + '|' + img.naturalHeight); img.onerror = () => resolve('Error'); img.src = '" + jsInput + "'; }).then(r => window.imageSize = r); }";
+                string scr = "window.imageSize = null; { let src = '" + jsInput + "'; if(src.startsWith('/')) src = src.replace(/\\\\/g, '/'); new Promise(resolve => { var img = new Image(); img.onload = () => resolve(img.naturalWidth + '|' + img.naturalHeight); img.onerror = () => resolve('Error'); img.src = src; }).then(r => window.imageSize = r); }";
                 string result = await web.CoreWebView2.ExecuteScriptAsync(scr);
                 for (int i = 0; i < 100 && result != null && !result.StartsWith("\""); i++)
                 {
