@@ -17,7 +17,7 @@ public partial class Test2 : Form
         /// then the styles, then the split-view hooks, then the editing scripts. Later scripts add
         /// listeners to a document that by then is already editable.
         /// </summary>
-        private async void Web_CoreWebView2InitializationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)
+        private async void InjectEditorScripts(object sender, CoreWebView2NavigationCompletedEventArgs e)
         {
             // When the navigation fails the handler returns before any injection, so the page is
             // left with no design mode, no styles, no undo history and no message hooks. Every

@@ -333,8 +333,8 @@ else if (msg.StartsWith("EDIT_IMG|"))
                 var p = msg.Split('|');
                 // Fields 7 to 9 must be integers. A missing or non-numeric field throws before the
                 // dialog opens.
-                int curW = int.Parse(p[7]), curH = int.Parse(p[8]), curCell = int.Parse(p[9]);
-                using (var d = new UnifiedPropertiesForm(p[1], p[2], p[3], p[4], p[5], p[6], curW, curH, curCell, this.web, isDark))
+                int tblIdx = int.Parse(p[7]), rowIdx = int.Parse(p[8]), cellIdx = int.Parse(p[9]);
+                using (var d = new UnifiedPropertiesForm(p[1], p[2], p[3], p[4], p[5], p[6], tblIdx, rowIdx, cellIdx, this.web, isDark))
                 {
                     if (d.ShowDialog() == DialogResult.OK)
                         web.CoreWebView2.PostWebMessageAsString("UPDATE_PROPS|" + d.CW + "|" + d.CH + "|" + d.CV + "|" + d.CHA + "|" + d.TW + "|" + d.TH);
@@ -360,8 +360,8 @@ else if (msg.StartsWith("EDIT_IMG|"))
         {
             // The class name is placed inside single quotes with no escaping, and the whole
             // command is run in the page as a script.
-            string safeCmd = string.Format("applyClass('{0}');", className);
-            web.ExecuteScriptAsync(safeCmd);
+            string script = string.Format("applyClass('{0}');", className);
+            web.ExecuteScriptAsync(script);
         }
 
         public async void RequestClassList()

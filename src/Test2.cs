@@ -158,6 +158,8 @@ public partial class Test2 : Form
 
         private bool isRecalculating;
 
+        private const int WM_ERASEBKGND = 0x0014;
+
         public ThemeTabControl()
         {
             isRecalculating = false;
@@ -291,7 +293,7 @@ public partial class Test2 : Form
             // For this message, the background is painted with the theme colour on the device
             // context passed in WParam. Returning 1 tells Windows the background is handled, and
             // base processing is skipped.
-            if (m.Msg == DWMWA_USE_IMMERSIVE_DARK_MODE)
+            if (m.Msg == WM_ERASEBKGND)
             {
                 Color themeColor;
                 if (Test2.IsDarkTheme())
@@ -313,10 +315,6 @@ public partial class Test2 : Form
                 m.Result = new IntPtr(1);
                 return;
             }
-
-            // WM_ERASEBKGND
-            if (m.Msg == 0x0014)
-                return;
 
             base.WndProc(ref m);
         }
@@ -914,7 +912,7 @@ public partial class Test2 : Form
                 // caught.
                 web.CoreWebView2.ContextMenuRequested += CoreWebView2_ContextMenuRequested;
                 web.NavigationCompleted += Web_NavigationCompleted;
-                web.NavigationCompleted += Web_CoreWebView2InitializationCompleted;
+                web.NavigationCompleted += InjectEditorScripts;
                 web.WebMessageReceived += Web_WebMessageReceived;
                 web.CoreWebView2.DocumentTitleChanged += (s, e) => OnTitleChanged();
             }
