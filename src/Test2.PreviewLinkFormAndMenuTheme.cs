@@ -10,8 +10,8 @@ public partial class Test2 : Form
 {
     public partial class ImagePropertiesForm : Form
     {
-        public delegate Task<Tuple<int, int>> DF(string u);
-        private async Task UpdPrev()
+        public delegate Task<Tuple<int, int>> ImageSizeFetcher(string source);
+        private async Task UpdatePreview()
         {
             // Encoded spaces are turned back into real spaces so that local file names containing
             // spaces can be found on disk.
@@ -81,57 +81,55 @@ public partial class Test2 : Form
             }
         }
 
-        private async Task CheckSize(bool @set)
+        private async Task CheckSize(bool apply)
         {
-            bool b;
-
             // The fetcher returns (width, height). A width of 0 or less means the size is unknown,
             // and the button is then left as it is.
             var currentDims = await fetcher(txtSrc.Text);
             if (currentDims.Item1 > 0)
             {
-                if (@set)
+                if (apply)
                 {
                     txtWidth.Text = currentDims.Item1.ToString();
                     txtHeight.Text = currentDims.Item2.ToString();
                 }
                 // Mark dirty if size doesn't match what's in the fields
-                b = (txtWidth.Text == currentDims.Item1.ToString() && txtHeight.Text == currentDims.Item2.ToString());
+                bool sizeMatches = (txtWidth.Text == currentDims.Item1.ToString() && txtHeight.Text == currentDims.Item2.ToString());
                 // The asterisk appears when the fields differ from the real size. For example, a
                 // real size of 640x480 with fields of 640x400 gives "Auto-Size*".
-                btnAuto.Text = b ? "Auto-Size" : "Auto-Size*";
+                btnAuto.Text = sizeMatches ? "Auto-Size" : "Auto-Size*";
             }
         }
     }
 
     public class LinkPropertiesForm : Form
     {
-        private TextBox tt;
-        private CheckBox ch;
-        private Label th;
+        private TextBox txtHref;
+        private CheckBox chkNewTab;
+        private Label lblText;
 
-        public string LinkHref { get { return tt.Text; } }
-        public string LinkText { get { return th.Text; } }
+        public string LinkHref { get { return txtHref.Text; } }
+        public string LinkText { get { return lblText.Text; } }
         /// <summary>
         /// This is the inverse of the check in the constructor: only "_blank" round-trips as
         /// checked, and any other target comes back as an empty string.
         /// </summary>
-        public string LinkTarget { get { return ch.Checked ? "_blank" : ""; } }
+        public string LinkTarget { get { return chkNewTab.Checked ? "_blank" : ""; } }
 
-        public LinkPropertiesForm(string h, string t, string tx, bool dark)
+        public LinkPropertiesForm(string href, string target, string text, bool dark)
         {
             Icon = new Icon("Rectify.ico");
             this.Text = "Link"; this.Size = new Size(400, 200);
             StartPosition = FormStartPosition.CenterParent;
-            Color x = dark ? Color.FromArgb(45, 45, 45) : SystemColors.Control;
-            Color c = dark ? Color.White : Color.Black;
-            this.BackColor = x; this.ForeColor = c;
+            Color bg = dark ? Color.FromArgb(45, 45, 45) : SystemColors.Control;
+            Color fg = dark ? Color.White : Color.Black;
+            this.BackColor = bg; this.ForeColor = fg;
 
-            var l1 = new Label() { Text = "URL:", Left = 10, Width = 50, Top = 10, ForeColor = c };
-            tt = new TextBox() { Text = h, Left = 70, Top = 10, Width = 300 };
+            var l1 = new Label() { Text = "URL:", Left = 10, Width = 50, Top = 10, ForeColor = fg };
+            txtHref = new TextBox() { Text = href, Left = 70, Top = 10, Width = 300 };
 
-            var l2 = new Label() { Text = "Text:", Left = 10, Width = 50, Top = 40, ForeColor = c };
-            th = new Label() { Text = tx, Left = 70, Top = 40, Width = 300 };
+            var l2 = new Label() { Text = "Text:", Left = 10, Width = 50, Top = 40, ForeColor = fg };
+            lblText = new Label() { Text = text, Left = 70, Top = 40, Width = 300 };
 
             KeyEventHandler keyHandler = (s, e) =>
             {
@@ -218,36 +216,36 @@ public partial class Test2 : Form
                     }
                 }
             };
-            tt.KeyDown += keyHandler;
-            th.KeyDown += keyHandler;
+            txtHref.KeyDown += keyHandler;
+            lblText.KeyDown += keyHandler;
 
-            ch = new CheckBox() { Text = "New Tab", Left = 70, Top = 70, Checked = (t == "_blank"), AutoSize = true, ForeColor = c };
+            chkNewTab = new CheckBox() { Text = "New Tab", Left = 70, Top = 70, Checked = (target == "_blank"), AutoSize = true, ForeColor = fg };
 
             var ok = new Button() { Text = "OK", Left = 100, Top = 100, DialogResult = DialogResult.OK };
             var no = new Button() { Text = "Cancel", Left = 190, Top = 100, DialogResult = DialogResult.Cancel };
 
-            this.Controls.AddRange(new Control[] { l2, tt, l1, th, ch, ok, no });
+            this.Controls.AddRange(new Control[] { l2, txtHref, l1, lblText, chkNewTab, ok, no });
             this.AcceptButton = ok; this.CancelButton = no;
 
             // The immersive dark title bar attribute is honoured from Windows 10 build 17763
             // onward, so it is only set on those builds.
             if (Environment.OSVersion.Version.Major >= 10 && Environment.OSVersion.Version.Build >= 17763 && dark)
             {
-                int dF = 1;
-                DwmSetWindowAttribute(this.Handle, DWMWA_USE_IMMERSIVE_DARK_MODE, ref dF, sizeof(int));
+                int useImmersiveDarkMode = 1;
+                DwmSetWindowAttribute(this.Handle, DWMWA_USE_IMMERSIVE_DARK_MODE, ref useImmersiveDarkMode, sizeof(int));
             }
         }
     }
 
     public class DarkMenuRenderer : ToolStripProfessionalRenderer
     {
-        private Color h;
-        private Color p;
+        private Color hover;
+        private Color pressed;
 
         public DarkMenuRenderer(Color hover, Color pressed) : base(new CustomColorTable(hover, pressed))
         {
-            h = hover;
-            p = pressed;
+            this.hover = hover;
+            this.pressed = pressed;
         }
 
         /// <summary>
@@ -258,7 +256,7 @@ public partial class Test2 : Form
         {
             if (e.Item.Selected || e.Item.Pressed)
             {
-                using (SolidBrush b = new SolidBrush(e.Item.Pressed ? p : h))
+                using (SolidBrush b = new SolidBrush(e.Item.Pressed ? pressed : hover))
                 {
                     e.Graphics.FillRectangle(b, new Rectangle(Point.Empty, e.Item.Size));
                 }
@@ -273,7 +271,7 @@ public partial class Test2 : Form
         {
             if (e.Item.Selected || e.Item.Pressed)
             {
-                using (SolidBrush b = new SolidBrush(e.Item.Pressed ? p : h))
+                using (SolidBrush b = new SolidBrush(e.Item.Pressed ? pressed : hover))
                 {
                     e.Graphics.FillRectangle(b, new Rectangle(Point.Empty, e.Item.Size));
                 }
@@ -291,17 +289,17 @@ public partial class Test2 : Form
     /// </summary>
     public class CustomColorTable : ProfessionalColorTable
     {
-        private Color h;
-        private Color s;
+        private Color hover;
+        private Color border;
 
-        public CustomColorTable(Color hover, Color sel)
+        public CustomColorTable(Color hover, Color border)
         {
-            h = hover;
-            s = sel;
+            this.hover = hover;
+            this.border = border;
         }
 
-        public override Color MenuItemSelected { get { return h; } }
-        public override Color MenuItemBorder { get { return s; } }
+        public override Color MenuItemSelected { get { return hover; } }
+        public override Color MenuItemBorder { get { return border; } }
     }
 
     /// <summary>

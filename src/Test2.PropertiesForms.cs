@@ -43,7 +43,7 @@ public partial class Test2 : Form
     public partial class ImagePropertiesForm : Form
     {
         // 1. Private Fields
-        private DF fetcher;
+        private ImageSizeFetcher fetcher;
         /// <summary>
         /// The base directory used to calculate relative image paths.
         /// </summary>
@@ -78,10 +78,10 @@ public partial class Test2 : Form
         public string ImgTarget { get { return chk.Checked ? "_blank" : ""; } }
 
         // 3. Constructor
-        public ImagePropertiesForm(string src, string w, string h, string href, string tgt, string dir, DF f, bool dark)
+        public ImagePropertiesForm(string src, string w, string h, string href, string tgt, string dir, ImageSizeFetcher sizeFetcher, bool dark)
         {
             Icon = new Icon("Rectify.ico"); //The form's own icon.
-            fetcher = f;
+            fetcher = sizeFetcher;
             baseDir = dir;
             this.Text = "Image Properties";
             this.Size = new Size(550, 450);
@@ -122,7 +122,7 @@ public partial class Test2 : Form
             y += 40;
 
             pic = new PictureBox { Left = 20, Top = y, Width = 150, Height = 150, SizeMode = PictureBoxSizeMode.Zoom };
-            pic.BackColor = dark ? Color.Gray : Color.Gray;
+            pic.BackColor = Color.Gray;
             this.Controls.Add(pic);
 
             Button ok = new Button { Text = "OK", Left = 350, Top = y + 110, DialogResult = DialogResult.OK };
@@ -133,13 +133,13 @@ public partial class Test2 : Form
 
             // 2. Event Handlers and Loading Logic
             // Update the image preview and size check when the path changes (ASYNC)
-            txtSrc.TextChanged += async (s, e) => { await UpdPrev(); await CheckSize(false); };
+            txtSrc.TextChanged += async (s, e) => { await UpdatePreview(); await CheckSize(false); };
             // Check the size when the user types a new width (Proactive Mode)
             txtWidth.TextChanged += async (s, e) => await CheckSize(false);
             // Check the size when the user types a new height (Proactive Mode)
             txtHeight.TextChanged += async (s, e) => await CheckSize(false);
             // Initial load and natural size check (Reactive Mode)
-            this.Shown += async (s, e) => { await UpdPrev(); await CheckSize(false); };
+            this.Shown += async (s, e) => { await UpdatePreview(); await CheckSize(false); };
 
             // Detect Windows 10/11 for Dark Mode title bar
             if (Environment.OSVersion.Version.Major >= 10 && Environment.OSVersion.Version.Build >= 17763 && dark)
@@ -215,10 +215,10 @@ public partial class Test2 : Form
         }
 
         //Add
-        private TextBox Add(string l, string v, ref int y, Color c)
+        private TextBox Add(string label, string value, ref int y, Color color)
         {
-            Label lbl = new Label { Text = l, Left = 20, Width = 50, Top = y + 3, ForeColor = c };
-            TextBox tb = new TextBox { Text = v, Left = 80, Top = y, Width = 400 };
+            Label lbl = new Label { Text = label, Left = 20, Width = 50, Top = y + 3, ForeColor = color };
+            TextBox tb = new TextBox { Text = value, Left = 80, Top = y, Width = 400 };
             tb.KeyDown += new KeyEventHandler(HandleCtrlKeys);
 
             this.Controls.AddRange(new Control[] { lbl, tb });

@@ -222,16 +222,16 @@ public partial class Test2 : Form {
     }
 
     /// <summary>
-    /// Modal prompt: p is the label, t the window title, d the starting text.
+    /// Modal prompt for one line of text.
     /// </summary>
     public class CustomInputBox : Form {
         public string InputText { get; private set; }
 
-        public CustomInputBox(string p, string t, string d, bool dark) {
+        public CustomInputBox(string prompt, string title, string defaultText, bool dark) {
             // Loaded from a relative path, so the icon file must be in the working directory or
             // construction throws.
             Icon = new Icon("Rectify.ico");
-            this.Text = t;
+            this.Text = title;
             this.Size = new Size(350, 150);
             this.StartPosition = FormStartPosition.CenterParent;
             this.FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -244,12 +244,12 @@ public partial class Test2 : Form {
             this.BackColor = bg;
             this.ForeColor = fg;
 
-            Label lbl = new Label() { Text = p, Left = 10, Top = 10, Width = 300, ForeColor = fg };
-            TextBox tb = new TextBox() { Text = d, Left = 10, Top = 40, Width = 300 };
+            Label lbl = new Label() { Text = prompt, Left = 10, Top = 10, Width = 300, ForeColor = fg };
+            TextBox tb = new TextBox() { Text = defaultText, Left = 10, Top = 40, Width = 300 };
             // Ctrl+Backspace and Ctrl+Delete delete up to the nearest '.' or '/' instead of a
             // word. SuppressKeyPress stops the TextBox from also handling the key itself. The
             // position is taken from SelectionStart.
-            tb.KeyDown += (KeyEventHandler)delegate(object s, KeyEventArgs e) {
+            tb.KeyDown += delegate(object s, KeyEventArgs e) {
                 if (e.Control && (e.KeyCode == Keys.Back || e.KeyCode == Keys.Delete)) {
                     e.SuppressKeyPress = true;
                     TextBox bx = s as TextBox;
@@ -307,8 +307,8 @@ public partial class Test2 : Form {
         /// <summary>
         /// Returns null on Cancel or close, which is distinct from an empty string on OK.
         /// </summary>
-        public static string Show(string p, string t, string d, bool dark) {
-            using (CustomInputBox f = new CustomInputBox(p, t, d, dark))
+        public static string Show(string prompt, string title, string defaultText, bool dark) {
+            using (CustomInputBox f = new CustomInputBox(prompt, title, defaultText, dark))
                 return f.ShowDialog() == DialogResult.OK ? f.InputText : null;
         }
     }
@@ -416,10 +416,10 @@ public partial class Test2 : Form {
         /// Gives each box the same Ctrl+Backspace and Ctrl+Delete separator deletion as
         /// CustomInputBox.
         /// </summary>
-        void Add(GroupBox g, string l, string v, int y, out TextBox t, int x) {
-            Label lbl = new Label() { Text = l, Left = x, Top = y + 3, Width = 60, ForeColor = g.ForeColor };
-            t = new TextBox() { Text = v, Left = x + 70, Top = y, Width = 80 };
-            t.KeyDown += (KeyEventHandler)delegate(object s, KeyEventArgs e) {
+        void Add(GroupBox group, string label, string value, int y, out TextBox box, int x) {
+            Label lbl = new Label() { Text = label, Left = x, Top = y + 3, Width = 60, ForeColor = group.ForeColor };
+            box = new TextBox() { Text = value, Left = x + 70, Top = y, Width = 80 };
+            box.KeyDown += delegate(object s, KeyEventArgs e) {
                 TextBox bx = s as TextBox;
                 if (e.Control && (e.KeyCode == Keys.Back || e.KeyCode == Keys.Delete)) {
                     e.SuppressKeyPress = true;
@@ -453,8 +453,8 @@ public partial class Test2 : Form {
                     }
                 }
             };
-            g.Controls.Add(lbl);
-            g.Controls.Add(t);
+            group.Controls.Add(lbl);
+            group.Controls.Add(box);
         }
 
         /// <summary>
