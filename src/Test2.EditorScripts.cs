@@ -150,7 +150,7 @@ public partial class Test2 : Form
                      window.chrome.webview.postMessage('DIRTY_STATE');
                 });
                 
-                // Issue 10: Detection of class for dropdown
+                // Detection of class for dropdown
                 document.addEventListener('selectionchange', function() {
                      let sel = window.getSelection();
                      let isTable = false;
@@ -303,7 +303,7 @@ document.addEventListener('mousedown', function(e) {
                     if (e.key === 'Enter') {
                         e.preventDefault();
                         if (e.shiftKey) {
-                            // Issue 6 Fix: Insert DIV correctly below the current container
+                            // Insert DIV correctly below the current container
                             let sel = window.getSelection();
                             if(sel.rangeCount > 0) {
                                 let range = sel.getRangeAt(0);
@@ -539,7 +539,7 @@ let anchor = e.target.closest('a');
 
                     let sel = window.getSelection();
                     
-                    /*// Issue 1 Fix: Copy text without containers
+                    /*// Copy text without containers
                     if (!selCell && !selImg && !sel.isCollapsed) {
                         e.preventDefault();
                         e.clipboardData.setData('text/plain', sel.toString());
@@ -595,7 +595,7 @@ let anchor = e.target.closest('a');
                     }
                 });
 
-// Issue 7: Shift+Enter fix (the first keydown listener already handles it and prevents the default)
+// Shift+Enter, unless the first keydown listener already handled it and prevented the default
                 document.addEventListener('keydown', (e) => {
                     if (e.key === 'Enter' && e.shiftKey && !e.defaultPrevented) {
                         e.preventDefault();
@@ -625,7 +625,7 @@ let anchor = e.target.closest('a');
                         return;
                     }
                     
-                    // Issue 5: Typing near links fix
+                    // Typing near links
                     if (e.key.length === 1 && !e.ctrlKey && !e.altKey) {
                         let sel = window.getSelection();
                         if (sel.rangeCount > 0 && sel.isCollapsed) {
@@ -679,7 +679,7 @@ let anchor = e.target.closest('a');
                         }
                     }
                 });
-/* * Issue 10: Dropdown menu to apply a style/class
+/* * Dropdown menu to apply a style/class
 */
 const applyClass = (className) => {
     let sel = window.getSelection();
@@ -705,8 +705,8 @@ const applyClass = (className) => {
     addUndoStep();
 };
 
-/* * Issue 6: Table/cell properties arrows fix (navigate while dialog is open)
-* Issue 12: Right clicking once shouldn't select everything in a table cell.
+/* * Table/cell properties arrows (navigate while dialog is open)
+* Right clicking once shouldn't select everything in a table cell.
 */
 function selectCell(tblIdx, rowIdx, cellIdx) {
     let tbl = document.querySelectorAll('table')[tblIdx];

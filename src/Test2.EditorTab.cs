@@ -110,8 +110,7 @@ public partial class Test2 : Form
             {
                 // The comparison ignores case, so True and true both count. Any other value clears
                 // the flag.
-                bool val = msg.Split('|')[1].ToLower() == "true";
-                IsCellSelected = val;
+                IsCellSelected = msg.Split('|')[1].ToLower() == "true";
             }
             else if (msg.StartsWith("STATE_UPDATE|"))
             {
@@ -126,8 +125,7 @@ public partial class Test2 : Form
 
             else if (msg.StartsWith("TITLE_UPDATED|"))
             {
-                string newTitle = msg.Split('|')[1];
-                PageTitle = newTitle;
+                PageTitle = msg.Split('|')[1];
                 parentForm.UpdateWindowTitle();
             }
 
@@ -165,7 +163,7 @@ else if (msg.StartsWith("EDIT_IMG|"))
                 bool retry = (this.Tag?.ToString() == "LARGE_FILE_LOAD");
                 int attempts = retry ? 5 : 1;
 
-                // Added JS check for readyState
+                // The script reports NOT_READY while the document is still loading.
                 string script = @"(function() {
                 if (document.readyState === 'loading') return 'NOT_READY';
                 if (!document || !document.documentElement) return null;
@@ -193,8 +191,7 @@ else if (msg.StartsWith("EDIT_IMG|"))
                     if (retry) Application.DoEvents();
                     try
                     {
-                        string rawResult = await web.CoreWebView2.ExecuteScriptAsync(script);
-                        html = rawResult;
+                        html = await web.CoreWebView2.ExecuteScriptAsync(script);
                         if (html != null)
                         {
                             // ExecuteScriptAsync returns the string as a JSON literal. The outer
@@ -292,8 +289,7 @@ else if (msg.StartsWith("EDIT_IMG|"))
             else if (msg == "KEY_CLOSE_TAB") parentForm.Invoke(new Action(() => parentForm.CloseSelectedTabAndSelectNext()));
             else if (msg.StartsWith("STATE_CELL|"))
             {
-                bool val = msg.Split('|')[1].ToLower() == "true";
-                IsCellSelected = val;
+                IsCellSelected = msg.Split('|')[1].ToLower() == "true";
             }
             else if (msg.StartsWith("STATE_UPDATE|"))
             {
@@ -306,8 +302,7 @@ else if (msg.StartsWith("EDIT_IMG|"))
             
             else if (msg.StartsWith("TITLE_UPDATED|"))
             {
-                string newTitle = msg.Split('|')[1];
-                PageTitle = newTitle;
+                PageTitle = msg.Split('|')[1];
                 parentForm.UpdateWindowTitle();
             }
 

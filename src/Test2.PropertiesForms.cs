@@ -42,7 +42,7 @@ public partial class Test2 : Form
 
     public partial class ImagePropertiesForm : Form
     {
-        // 1. Private Fields
+        // Private Fields
         private ImageSizeFetcher fetcher;
         /// <summary>
         /// The base directory used to calculate relative image paths.
@@ -66,7 +66,7 @@ public partial class Test2 : Form
         /// </summary>
         private Button btnAuto;
 
-        // 2. Public Properties
+        // Public Properties
         public string ImgSrc { get { return txtSrc.Text; } }
         public string ImgWidth { get { return txtWidth.Text; } }
         public string ImgHeight { get { return txtHeight.Text; } }
@@ -77,7 +77,7 @@ public partial class Test2 : Form
         /// </summary>
         public string ImgTarget { get { return chk.Checked ? "_blank" : ""; } }
 
-        // 3. Constructor
+        // Constructor
         public ImagePropertiesForm(string src, string w, string h, string href, string tgt, string dir, ImageSizeFetcher sizeFetcher, bool dark)
         {
             Icon = new Icon("Rectify.ico"); //The form's own icon.
@@ -102,13 +102,11 @@ public partial class Test2 : Form
             y += 30;
 
             Label lW = new Label { Text = "Width:", Left = 20, Width = 50, Top = y + 3, ForeColor = textColor };
-            //WIDTH
             txtWidth = new TextBox { Text = w, Left = 80, Top = y, Width = 80 };
             txtWidth.KeyDown += new KeyEventHandler(HandleCtrlKeys);
 
             Label lH = new Label { Text = "Height:", Left = 180, Width = 50, Top = y + 3, ForeColor = textColor };
             txtHeight = new TextBox { Text = h, Left = 240, Top = y, Width = 80 };
-            //Height
             txtHeight.KeyDown += new KeyEventHandler(HandleCtrlKeys); 
 
             btnAuto = new Button { Text = "Auto-Size", Left = 350, Top = y, Width = 100 };
@@ -131,14 +129,14 @@ public partial class Test2 : Form
             this.AcceptButton = ok;
             this.CancelButton = no;
 
-            // 2. Event Handlers and Loading Logic
-            // Update the image preview and size check when the path changes (ASYNC)
+            // Event Handlers and Loading Logic
+            // Update the image preview and size check when the path changes
             txtSrc.TextChanged += async (s, e) => { await UpdatePreview(); await CheckSize(false); };
-            // Check the size when the user types a new width (Proactive Mode)
+            // Check the size when the user types a new width
             txtWidth.TextChanged += async (s, e) => await CheckSize(false);
-            // Check the size when the user types a new height (Proactive Mode)
+            // Check the size when the user types a new height
             txtHeight.TextChanged += async (s, e) => await CheckSize(false);
-            // Initial load and natural size check (Reactive Mode)
+            // Initial load and natural size check
             this.Shown += async (s, e) => { await UpdatePreview(); await CheckSize(false); };
 
             // Detect Windows 10/11 for Dark Mode title bar
@@ -151,7 +149,6 @@ public partial class Test2 : Form
         }
 
         // --- Utility Methods ---
-        //HandleCtrlKeys
         private void HandleCtrlKeys(object sender, KeyEventArgs e)
         {
             TextBox tb = sender as TextBox;
@@ -214,7 +211,6 @@ public partial class Test2 : Form
             }
         }
 
-        //Add
         private TextBox Add(string label, string value, ref int y, Color color)
         {
             Label lbl = new Label { Text = label, Left = 20, Width = 50, Top = y + 3, ForeColor = color };
@@ -225,5 +221,5 @@ public partial class Test2 : Form
             y = y + 35;
             return tb;
         }
-    }//ImagePropertiesForm
+    }
 }

@@ -1,5 +1,5 @@
 using System.Windows.Forms.VisualStyles;
-using System;                    // IDisposable
+using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Drawing2D;
@@ -17,7 +17,7 @@ public partial class Test2 : Form
 {
     private void Test2_FormClosing(object sender, FormClosingEventArgs e)
     {
-        // 1. Loop through all tabs
+        // Loop through all tabs
         foreach (EditorTab tab in tabControl.TabPages)
         {
             // Only the first dirty tab is brought forward and asked about. Answering No cancels
@@ -58,7 +58,7 @@ public partial class Test2 : Form
             // Set tab header
             current.Text = $"{(current.IsDirty ? "● " : "")}{t}";
 
-            // ✅ Check for pending reload when switching back to this tab
+            // Check for pending reload when switching back to this tab
             current.CheckPendingReload(false);
         }
         else
@@ -345,7 +345,7 @@ public partial class Test2 : Form
             }
             finally
             {
-                if (backBrush != null) ((IDisposable)backBrush).Dispose();
+                if (backBrush != null) backBrush.Dispose();
             }
 
             // Draw tabs
@@ -363,7 +363,7 @@ public partial class Test2 : Form
             }
             finally
             {
-                if (borderPen != null) ((IDisposable)borderPen).Dispose();
+                if (borderPen != null) borderPen.Dispose();
             }
         }
 
@@ -939,7 +939,7 @@ public partial class Test2 : Form
 
         public void NavigateTo(string pathOrUrl)
         {
-            // 1. Check if it's a local file we can actually edit/save
+            // Check if it's a local file we can actually edit/save
             if (System.IO.File.Exists(pathOrUrl))
             {
                 this.CurrentFilePath = pathOrUrl;
@@ -954,7 +954,7 @@ public partial class Test2 : Form
             else
             {
                 // It is a URL
-                this.CurrentFilePath = null; // <--- CRITICAL: Clears the local file path
+                this.CurrentFilePath = null; // Clears the local file path
                 if (watcher != null)
                 {
                     watcher.Dispose();
@@ -1025,7 +1025,7 @@ public partial class Test2 : Form
             // compares.
             string url = e.Request.Uri.ToLower();
 
-            // 1. Block remote font requests
+            // Block remote font requests
             if (url.Contains("fonts-cdn.example/graphics/fonts/"))
             {
                 // Setting e.Response answers the request locally with a 403 and no body, so
@@ -1034,7 +1034,7 @@ public partial class Test2 : Form
                 return;
             }
 
-            // 3. Strict Case Sensitivity for Local Files
+            // Strict Case Sensitivity for Local Files
             // WebView2 (Chromium) is case-insensitive by default on Windows.
             // We must check if the file exists with an EXACT match.
             if (url.StartsWith("file://"))
