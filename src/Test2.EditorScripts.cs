@@ -595,36 +595,7 @@ let anchor = e.target.closest('a');
                     }
                 });
 
-// Shift+Enter, unless the first keydown listener already handled it and prevented the default
                 document.addEventListener('keydown', (e) => {
-                    if (e.key === 'Enter' && e.shiftKey && !e.defaultPrevented) {
-                        e.preventDefault();
-                        // Insert new line then div
-                        let sel = window.getSelection();
-                        if (sel.rangeCount > 0) {
-                            let range = sel.getRangeAt(0);
-                            let div = document.createElement('div');
-                            div.innerHTML = '<br>'; // placeholder
-                            
-                            // Insert break then div? Or just Div?
-                            // To ensure it's on a new line:
-                            let frag = document.createDocumentFragment();
-                            frag.appendChild(document.createElement('br'));
-                            frag.appendChild(div);
-                            
-                            range.deleteContents();
-                            range.insertNode(frag);
-                            
-                            // Move cursor into div
-                            range.setStart(div, 0);
-                            range.collapse(true);
-                            sel.removeAllRanges();
-                            sel.addRange(range);
-                            addUndoStep();
-                        }
-                        return;
-                    }
-                    
                     // Typing near links
                     if (e.key.length === 1 && !e.ctrlKey && !e.altKey) {
                         let sel = window.getSelection();
